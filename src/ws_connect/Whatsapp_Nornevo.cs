@@ -159,7 +159,7 @@ using ws_salesmanager_outstanding;
                             FileUrl = FileUrl.Replace("\\", "/");
 							System.Net.ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
 							var client = new HttpClient();
-							var request = new HttpRequestMessage(HttpMethod.Post, "https://backend.api-wa.co/campaign/smartping/api/v2");
+							var request = new HttpRequestMessage(HttpMethod.Post, Util.getApp("WhatsappApiUrl"));
 							client.DefaultRequestHeaders.Accept.Add(new System.Net.Http.Headers.MediaTypeWithQualityHeaderValue("application/json"));
 							var json = @"{
     ""apiKey"": """ + Util.getApp($"apikey").ToString() + @""",

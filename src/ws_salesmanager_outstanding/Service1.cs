@@ -6,12 +6,14 @@ namespace ws_salesmanager_outstanding
     public partial class Service1 : ServiceBase
     {
         Whatsapp_Nornevo aa = new Whatsapp_Nornevo();
+        AutoValidate av = new AutoValidate();
         DataLog dl = new DataLog();
 
         public Service1()
         {
             InitializeComponent();
             aa.load();
+            av.load();
         }
 
         protected override void OnStart(string[] args)
@@ -31,7 +33,7 @@ namespace ws_salesmanager_outstanding
 
         protected override void OnStop()
         {
-
+            aa.stop_App();
         }
     }
 }
