@@ -1,4 +1,5 @@
 using System;
+using System.Data;
 using System.Diagnostics;
 using System.IO;
 using System.Threading;
@@ -53,7 +54,7 @@ public class JobTests
             File.Delete(file);
         Util.exeQuery("INSERT INTO f_ledgertransaction (LedgerTransactionNo, Date) VALUES ('1001', NOW()), ('1002', NOW()), ('1003', NOW());"
             + "INSERT INTO Whatsapp_record (LedgerTransactionNo, Test_ID, TestName, PName, Mobile) VALUES"
-            + " ('1001', 11, 'CBC', 'Asha Rao', '9876543210'), ('1001', 12, 'TSH', 'Asha Rao', '9876543210'),"
+            + " ('1001', 11, 'CBC', 'Asha \"Baby\" Rao', '9876543210'), ('1001', 12, 'TSH', 'Asha \"Baby\" Rao', '9876543210'),"
             + " ('1002', 13, 'CBC', 'Short Mobile', '98765'), ('1003', 14, 'CBC', 'Refused Mobile', '98765-4321');");
         Whatsapp_Nornevo whatsapp = new Whatsapp_Nornevo();
         whatsapp.load();
@@ -71,6 +72,22 @@ public class JobTests
         string message = File.ReadAllText(Assert.Single(Directory.GetFiles(Stubs + "whatsapp")));
         Assert.Contains("\"destination\": \"+919876543210\"", message);
         Assert.Contains("\"url\": \"" + Util.getApp("ReportPath") + "/" + report + "\"", message);
+        Assert.Contains("\"Asha \\\"Baby\\\" Rao\"", message);
+    }
+
+    [Fact]
+    public void ResultLogAndSettingsKeepWhatIsWritten()
+    {
+        DataTable rows = new DataTable();
+        rows.Columns.Add("LabNo");
+        rows.Columns.Add("Result");
+        rows.Rows.Add("5001", "10:30:05, 4,500 cells, 12%2C");
+        DataLog log = new DataLog { strPrefix = "RoundTrip" };
+        log.Write_ResultLog(rows);
+        Assert.Equal("10:30:05, 4,500 cells, 12%2C", ((DataRow)Assert.Single(log.Read_ResultLog(rows.Clone()).Rows))["Result"]);
+        string value = Guid.NewGuid().ToString();
+        DBmanager.setApp("SetAppCheck", value);
+        Assert.Contains("\"SetAppCheck\" value=\"" + value + "\"", File.ReadAllText(AppDomain.CurrentDomain.SetupInformation.ConfigurationFile));
     }
 
     [Fact]

@@ -22,7 +22,11 @@ using System.IO;
 
         public static void setApp(string strKey, string strValue)
 		{
-			ConfigurationManager.AppSettings.Set(strKey, strValue);
+			Configuration config = ConfigurationManager.OpenExeConfiguration(ConfigurationUserLevel.None);
+			config.AppSettings.Settings.Remove(strKey);
+			config.AppSettings.Settings.Add(strKey, strValue);
+			config.Save(ConfigurationSaveMode.Modified);
+			ConfigurationManager.RefreshSection("appSettings");
 		}
 
 		public static string getHash()

@@ -164,15 +164,15 @@ using ws_salesmanager_outstanding;
 							var json = @"{
     ""apiKey"": """ + Util.getApp($"apikey").ToString() + @""",
     ""campaignName"": """ + Util.getApp($"campaignName").ToString() + @""",
-    ""destination"": ""+91" + Util.GetString(MobileNo) + @""",
+    ""destination"": ""+91" + System.Web.HttpUtility.JavaScriptStringEncode(Util.GetString(MobileNo)) + @""",
     ""userName"": """ + Util.getApp($"userName").ToString() + @""",
     ""templateParams"": [
-        """ + PName.ToString() + @""",
+        """ + System.Web.HttpUtility.JavaScriptStringEncode(PName.ToString()) + @""",
         """ + Util.GetDateTime(RegDate).ToString("dd-MM-yyyy") + @""",
         """ + Util.GetDateTime(RegDate).ToString("hh:mm tt") + @"""
     ],
     ""media"": {
-        ""url"": """ + FileUrl + @""",
+        ""url"": """ + System.Web.HttpUtility.JavaScriptStringEncode(FileUrl) + @""",
         ""filename"": ""Lab Report""
     }
 }

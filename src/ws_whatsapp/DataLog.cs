@@ -142,11 +142,11 @@ public class DataLog
                     {
                         if (s == "")
                         {
-                            s = dc.ColumnName + ":" + dr[dc].ToString();
+                            s = dc.ColumnName + ":" + dr[dc].ToString().Replace("%", "%25").Replace(",", "%2C");
                         }
                         else
                         {
-                            s = s + "," + dc.ColumnName + ":" + dr[dc].ToString();
+                            s = s + "," + dc.ColumnName + ":" + dr[dc].ToString().Replace("%", "%25").Replace(",", "%2C");
                         }
                     }
 
@@ -206,7 +206,7 @@ public class DataLog
 
                         for (int ind = 0; ind < vals.Length; ind++)
                         {
-                            dr[vals[ind].Split(':')[0]] = vals[ind].Split(':')[1];
+                            dr[vals[ind].Split(':')[0]] = Uri.UnescapeDataString(vals[ind].Split(new char[] { ':' }, 2)[1]);
                         }
                         dt.Rows.Add(dr);
                         dt.AcceptChanges();
@@ -235,11 +235,11 @@ public class DataLog
             {
                 if (s == "")
                 {
-                    s = dc.ColumnName + ":" + dr[dc].ToString();
+                    s = dc.ColumnName + ":" + dr[dc].ToString().Replace("%", "%25").Replace(",", "%2C");
                 }
                 else
                 {
-                    s = s + "," + dc.ColumnName + ":" + dr[dc].ToString();
+                    s = s + "," + dc.ColumnName + ":" + dr[dc].ToString().Replace("%", "%25").Replace(",", "%2C");
                 }
             }
 
@@ -294,7 +294,7 @@ public class DataLog
 
                         for (int ind = 0; ind < vals.Length; ind++)
                         {
-                            dr[vals[ind].Split(':')[0]] = vals[ind].Split(':')[1];
+                            dr[vals[ind].Split(':')[0]] = vals[ind].Split(new char[] { ':' }, 2)[1];
                         }
                         dt.Rows.Add(dr);
                         dt.AcceptChanges();

@@ -20,7 +20,7 @@ public class DBmanager
 
     public static void setApp(string strKey, string strValue)
     {
-        System.Configuration.ConfigurationManager.AppSettings.Set(strKey, strValue);
+        Util.setApp(strKey, strValue);
     }
 
     public static string getHash()
