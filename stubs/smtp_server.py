@@ -1,7 +1,8 @@
 #!/usr/bin/python3
 """Stand-in for the lab's SMTP server (not the real mail server): what AutoValidate sends through.
-STARTTLS is required, with a certificate for localhost made at its first start and added to Mono's
-trust store (cert-sync --user); AUTH is accepted only for the user and password it is started with.
+STARTTLS is required, with a certificate for localhost made at its first start (its own subject, so that one
+left in Mono's trust store by an earlier start is not taken for it) and added to that store (cert-sync --user);
+AUTH is accepted only for the user and password it is started with.
 Each message it accepts is kept in MAILDIR as one file: envelope sender and recipients, subject, decoded body.
 Usage: /usr/bin/python3 smtp_server.py PORT USER PASSWORD MAILDIR"""
 import email, email.policy, os, ssl, subprocess, sys, time
@@ -13,7 +14,7 @@ os.makedirs(maildir, exist_ok=True)
 cert, key = os.path.join(maildir, "cert.pem"), os.path.join(maildir, "key.pem")
 if not os.path.exists(cert):
     subprocess.run(["openssl", "req", "-x509", "-newkey", "rsa:2048", "-nodes", "-days", "365", "-keyout", key, "-out", cert,
-                    "-subj", "/CN=localhost", "-addext", "subjectAltName=DNS:localhost"], check=True, capture_output=True)
+                    "-subj", "/CN=localhost/O=SMTP stand-in %d" % time.time_ns(), "-addext", "subjectAltName=DNS:localhost"], check=True, capture_output=True)
 subprocess.run(["cert-sync", "--user", cert], check=True, capture_output=True)
 tls = ssl.create_default_context(ssl.Purpose.CLIENT_AUTH)
 tls.load_cert_chain(cert, key)
