@@ -112,10 +112,10 @@ using System.IO;
 			cmd.CommandType = CommandType.Text;
 			cmd.Connection = conn;
 			conn.Open();
-            string object1 = "";
+            string result = "";
 			try 
 			{ 
-            object1 = Util.GetString(cmd.ExecuteScalar());
+            result = Util.GetString(cmd.ExecuteScalar());
             }
 			finally
             {
@@ -125,7 +125,7 @@ using System.IO;
 					conn.Dispose();
 				}
             }
-			return object1;
+			return result;
 		}
 
         public static string exeScalar(string qstr, MySqlConnection conn)
@@ -272,13 +272,13 @@ using System.IO;
         public static string getMachine_To_LabNo(string MachineCode)
         {
             int day = GetInt(MachineCode.Substring(2, 2));
-            string LobNo;
+            string LabNo;
             if (day > DateTime.Now.Day)
-                LobNo = MachineCode.Insert(2, DateTime.Now.AddMonths(-1).ToString("yyMM"));
+                LabNo = MachineCode.Insert(2, DateTime.Now.AddMonths(-1).ToString("yyMM"));
             else
-                LobNo = MachineCode.Insert(2, DateTime.Now.ToString("yyMM"));
-            LobNo = LobNo.Insert(8, "0");
-            return LobNo.PadLeft(12, '0');
+                LabNo = MachineCode.Insert(2, DateTime.Now.ToString("yyMM"));
+            LabNo = LabNo.Insert(8, "0");
+            return LabNo.PadLeft(12, '0');
         }
         
         public static void DeleteLogs()

@@ -5,15 +5,15 @@ namespace ws_salesmanager_outstanding
 {
     public partial class Service1 : ServiceBase
     {
-        Whatsapp_Nornevo aa = new Whatsapp_Nornevo();
-        AutoValidate av = new AutoValidate();
+        Whatsapp_Nornevo whatsapp = new Whatsapp_Nornevo();
+        AutoValidate autoValidate = new AutoValidate();
         DataLog dl = new DataLog();
 
         public Service1()
         {
             InitializeComponent();
-            aa.load();
-            av.load();
+            whatsapp.load();
+            autoValidate.load();
         }
 
         protected override void OnStart(string[] args)
@@ -33,7 +33,7 @@ namespace ws_salesmanager_outstanding
 
         protected override void OnStop()
         {
-            aa.stop_App();
+            whatsapp.stop_App();
         }
     }
 }

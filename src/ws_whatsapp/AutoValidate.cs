@@ -10,14 +10,14 @@ using System.Text;
 
 public class AutoValidate
 {
-    BackgroundWorker bwWork1 = new BackgroundWorker();
+    BackgroundWorker bwWork = new BackgroundWorker();
 
     public string EmailID;
     public string EmailPassword;
     public string EmailDisplayName;
     public string FromEmailid;
     SmtpClient client = new SmtpClient();
-    DataLog dl1 = new DataLog();
+    DataLog dl = new DataLog();
     System.Timers.Timer timer1 = new System.Timers.Timer();
     public AutoValidate()
     {
@@ -38,25 +38,25 @@ public class AutoValidate
         try
         {
             timer1.Interval = Util.GetInt(Util.getApp("TimerInterval1"));
-            timer1.Elapsed += new System.Timers.ElapsedEventHandler(time2_Elapsed1);
+            timer1.Elapsed += new System.Timers.ElapsedEventHandler(time_Elapsed);
             timer1.Enabled = true;
             timer1.Start();
-            bwWork1.DoWork += new DoWorkEventHandler(salesteam_master);
-            bwWork1.RunWorkerAsync();
+            bwWork.DoWork += new DoWorkEventHandler(salesteam_master);
+            bwWork.RunWorkerAsync();
 
         }
         catch (Exception ex)
         {
-            dl1.strPrefix = "Exception";
-            dl1.GeneralLog(ex.ToString());
+            dl.strPrefix = "Exception";
+            dl.GeneralLog(ex.ToString());
 
         }
     }
-    private void time2_Elapsed1(object sender, ElapsedEventArgs e)
+    private void time_Elapsed(object sender, ElapsedEventArgs e)
     {
-        if (!bwWork1.IsBusy)
+        if (!bwWork.IsBusy)
         {
-            bwWork1.RunWorkerAsync();
+            bwWork.RunWorkerAsync();
         }
 
     }
@@ -215,8 +215,8 @@ public class AutoValidate
         catch (Exception e)
         {
             output = "-1";
-            DataLog dl1 = new DataLog();
-            dl1.GeneralLog(e.GetBaseException().ToString());
+            DataLog dl = new DataLog();
+            dl.GeneralLog(e.GetBaseException().ToString());
         }
         finally
         { }
