@@ -241,7 +241,7 @@ using System.IO;
 		  {
 		    char c = asciiString[i];
 		    int tmp = c;
-		    hex += String.Format("{0:x2}", (uint)Convert.ToUInt32(tmp.ToString()));
+		    hex += String.Format("{0:x2}", Convert.ToUInt32(tmp.ToString()));
 		  }
 		  return hex.ToUpper();
 		}
@@ -251,7 +251,7 @@ using System.IO;
             s = s.Replace(" ", "");
             byte[] buffer = new byte[s.Length / 2];
             for (int i = 0; i < s.Length; i += 2)
-                buffer[i / 2] = (byte)Convert.ToByte(s.Substring(i, 2), 16);
+                buffer[i / 2] = Convert.ToByte(s.Substring(i, 2), 16);
             return buffer;
         }
 

@@ -131,12 +131,9 @@ using ws_salesmanager_outstanding;
 		{
 			DataLog dl = new DataLog();
 			string ReportPath = "";
-			DataTable t = new DataTable();
-			string TesIdList = TestID.Replace(",", "','");
 
 
-            string[] urlss = { Util.getApp($"WebPath"), "&TestID=", TestID, ",&Phead=", Header };
-            string url = string.Concat(urlss);
+            string url = Util.getApp("WebPath") + "&TestID=" + TestID + ",&Phead=" + Header;
 
             ReportPath = SaveReport(getBase64Report(url), Util.GetString(LedgerTransactionNo));
 
@@ -154,20 +151,19 @@ using ws_salesmanager_outstanding;
 						if (MobileNo.Length == 10)
 						{
                             string Path = Util.getApp("ReportPath").ToString();
-                            string fileName = ReportPath;
-                            string FileUrl = System.IO.Path.Combine(Path, fileName);
+                            string FileUrl = System.IO.Path.Combine(Path, ReportPath);
                             FileUrl = FileUrl.Replace("\\", "/");
 							System.Net.ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
 							var client = new HttpClient();
 							var request = new HttpRequestMessage(HttpMethod.Post, Util.getApp("WhatsappApiUrl"));
 							client.DefaultRequestHeaders.Accept.Add(new System.Net.Http.Headers.MediaTypeWithQualityHeaderValue("application/json"));
 							var json = @"{
-    ""apiKey"": """ + Util.getApp($"apikey").ToString() + @""",
-    ""campaignName"": """ + Util.getApp($"campaignName").ToString() + @""",
+    ""apiKey"": """ + Util.getApp("apikey").ToString() + @""",
+    ""campaignName"": """ + Util.getApp("campaignName").ToString() + @""",
     ""destination"": ""+91" + System.Web.HttpUtility.JavaScriptStringEncode(Util.GetString(MobileNo)) + @""",
-    ""userName"": """ + Util.getApp($"userName").ToString() + @""",
+    ""userName"": """ + Util.getApp("userName").ToString() + @""",
     ""templateParams"": [
-        """ + System.Web.HttpUtility.JavaScriptStringEncode(PName.ToString()) + @""",
+        """ + System.Web.HttpUtility.JavaScriptStringEncode(PName) + @""",
         """ + Util.GetDateTime(RegDate).ToString("dd-MM-yyyy") + @""",
         """ + Util.GetDateTime(RegDate).ToString("hh:mm tt") + @"""
     ],
@@ -200,14 +196,14 @@ using ws_salesmanager_outstanding;
 					else
 					{
                         dl.strPrefix = "ReportNotFound";
-                        dl.GeneralLog(DateTime.Now.ToString() + "_" + LedgerTransactionNo.ToString());
+                        dl.GeneralLog(DateTime.Now.ToString() + "_" + LedgerTransactionNo);
                         db.ExecuteDML("update Whatsapp_record set isSent=-1,dtSent=now() where LedgerTransactionNo='" + MySqlHelper.EscapeString(LedgerTransactionNo) + "'");							
 					}
 				}
 				catch (Exception ex)
 				{
                     dl.strPrefix = "Error";
-                    dl.GeneralLog(DateTime.Now.ToString() + "  " + ex.Message.ToString());
+                    dl.GeneralLog(DateTime.Now.ToString() + "  " + ex.Message);
                     db.ExecuteDML("update Whatsapp_record set isSent=-1,dtSent=now() where LedgerTransactionNo='" + MySqlHelper.EscapeString(LedgerTransactionNo ?? "") + "'");
 				}
 			}
@@ -264,8 +260,7 @@ using ws_salesmanager_outstanding;
                 System.Net.ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
                 WebClient myWebClient = new WebClient();
                 byte[] myDataBuffer = myWebClient.DownloadData(Path);
-                string base64Data = Convert.ToBase64String(myDataBuffer);
-                return base64Data;
+                return Convert.ToBase64String(myDataBuffer);
             }
             catch (Exception e)
             {

@@ -129,7 +129,7 @@ public class AutoValidate
                         sb.Replace("{SalesPersonName}", Util.GetString(dr["Name"]));
                         sb.Replace("{ClientDetails}", tblData.ToString());
                         string[] toAdd = new string[1];
-                        toAdd[0] = dr["EmailID"].ToString().ToString();
+                        toAdd[0] = dr["EmailID"].ToString();
                         strTo = sendCustomerCareEmail(toAdd, "Outstanding Mail", sb.ToString());
                         StringBuilder sbRemoveID = new StringBuilder();
 

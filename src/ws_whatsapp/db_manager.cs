@@ -65,8 +65,7 @@ public class DBmanager
         {
             MySqlCon.Open();
         }
-        System.Data.DataTable dt = new DataTable();
-        dt = MySqlHelper.ExecuteDataset(MySqlCon, CommandType.Text, strQuery).Tables[0];
+        System.Data.DataTable dt = MySqlHelper.ExecuteDataset(MySqlCon, CommandType.Text, strQuery).Tables[0];
         if (MySqlCon.State == System.Data.ConnectionState.Open)
         {
             MySqlCon.Close();
