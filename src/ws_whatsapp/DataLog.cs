@@ -142,11 +142,11 @@ public class DataLog
                     {
                         if (s == "")
                         {
-                            s = dc.ColumnName + ":" + dr[dc].ToString().Replace("%", "%25").Replace(",", "%2C");
+                            s = dc.ColumnName + ":" + EscapeValue(dr[dc]);
                         }
                         else
                         {
-                            s = s + "," + dc.ColumnName + ":" + dr[dc].ToString().Replace("%", "%25").Replace(",", "%2C");
+                            s = s + "," + dc.ColumnName + ":" + EscapeValue(dr[dc]);
                         }
                     }
 
@@ -178,6 +178,11 @@ public class DataLog
             dl.strPrefix = "Exception";
             dl.GeneralLog(ex.Message);
         }
+    }
+    // a value of a "column:value,column:value" line: '%' and ',' are written as %25 and %2C, which Read_ResultLog decodes
+    static string EscapeValue(object value)
+    {
+        return value.ToString().Replace("%", "%25").Replace(",", "%2C");
     }
     public DataTable Read_ResultLog(DataTable dt)
     {
@@ -235,11 +240,11 @@ public class DataLog
             {
                 if (s == "")
                 {
-                    s = dc.ColumnName + ":" + dr[dc].ToString().Replace("%", "%25").Replace(",", "%2C");
+                    s = dc.ColumnName + ":" + EscapeValue(dr[dc]);
                 }
                 else
                 {
-                    s = s + "," + dc.ColumnName + ":" + dr[dc].ToString().Replace("%", "%25").Replace(",", "%2C");
+                    s = s + "," + dc.ColumnName + ":" + EscapeValue(dr[dc]);
                 }
             }
 
